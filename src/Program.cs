@@ -75,6 +75,7 @@ namespace DrCoder.Desktop
             // Subtitle Label
             Label subtitleLabel = new Label();
             subtitleLabel.Text = "Android Device Diagnostics & Management Station";
+            subtitleLabel.UseMnemonic = false;
             subtitleLabel.Font = new Font("Segoe UI", 8.5F, FontStyle.Regular);
             subtitleLabel.ForeColor = Color.FromArgb(148, 163, 184);
             subtitleLabel.Location = new Point(100, 60);
@@ -101,6 +102,7 @@ namespace DrCoder.Desktop
             // Status Info Label
             statusLabel = new Label();
             statusLabel.Text = "Initializing DrCoder Engine & checking ADB daemon...";
+            statusLabel.UseMnemonic = false;
             statusLabel.Font = new Font("Segoe UI", 8.5F, FontStyle.Regular);
             statusLabel.ForeColor = Color.FromArgb(203, 213, 225);
             statusLabel.Location = new Point(28, 148);
