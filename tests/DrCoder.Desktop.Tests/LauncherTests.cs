@@ -58,6 +58,71 @@ namespace DrCoder.Desktop.Tests
             Assert.False(run.ServiceLeft, "the service still listens after the launcher exited");
         }
 
+        [Fact]
+        public void TakenPortMovesServiceAndWindowToTheNextFreePort()
+        {
+            LayService("server/index.js");
+            TcpListener held = new TcpListener(IPAddress.Loopback, 5173);
+            held.Start();
+            try
+            {
+                Run run = Launch();
+
+                AssertServed(run);
+                Assert.NotEqual(5173, run.Port);
+                Assert.Contains("listening on http://127.0.0.1:" + run.Port + " ", run.Output);
+            }
+            finally
+            {
+                held.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("resources/server/index.js")]
+        [InlineData("server/index.ts")]
+        public void ServiceFallsBackToResourcesThenToNpmRunServer(string entry)
+        {
+            LayService(entry);
+            if (entry.EndsWith(".ts"))
+            {
+                // The service's own package.json is not here: a minimal one gives npm its script.
+                File.WriteAllText(Path.Combine(appDir, "package.json"), "{ \"scripts\": { \"server\": \"node server/index.ts\" } }");
+            }
+
+            Run run = Launch();
+
+            AssertServed(run);
+        }
+
+        [Fact]
+        public void BundledNodeStartsTheServiceWithoutNodeOnPath()
+        {
+            LayService("server/index.js");
+            Directory.CreateDirectory(Path.Combine(appDir, "bin"));
+            File.Copy(Path.Combine(Stubs, "node.exe"), Path.Combine(appDir, "bin", "node.exe"));
+
+            Run run = Launch(Environment.GetEnvironmentVariable("PATH"), Stubs);
+
+            AssertServed(run);
+        }
+
+        [Fact]
+        public void ChromeOpensTheAppWindowWhenNoEdgeIsFound()
+        {
+            LayService("server/index.js");
+            // Under Mono, File.Exists finds the code's bare Chrome path only under its literal name, and
+            // Process.Start runs it with its backslashes turned into slashes.
+            string chrome = Path.Combine(appDir, "Google", "Chrome", "Application", "chrome.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(chrome));
+            File.Copy(Path.Combine(Stubs, "Microsoft", "Edge", "Application", "msedge.exe"), chrome);
+            Process.Start("ln", "-s \"" + chrome + "\" \"" + Path.Combine(appDir, "Google\\Chrome\\Application\\chrome.exe") + "\"").WaitForExit();
+
+            Run run = Launch(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), root);
+
+            AssertServed(run);
+        }
+
         private void LayService(string entry)
         {
             string path = Path.Combine(appDir, entry);
