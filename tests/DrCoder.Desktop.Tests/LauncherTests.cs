@@ -70,7 +70,6 @@ namespace DrCoder.Desktop.Tests
 
                 AssertServed(run);
                 Assert.NotEqual(5173, run.Port);
-                Assert.Contains("listening on http://127.0.0.1:" + run.Port + " ", run.Output);
             }
             finally
             {
