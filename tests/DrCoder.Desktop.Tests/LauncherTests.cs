@@ -117,7 +117,7 @@ namespace DrCoder.Desktop.Tests
             File.Copy(Path.Combine(Stubs, "Microsoft", "Edge", "Application", "msedge.exe"), chrome);
             Process.Start("ln", "-s \"" + chrome + "\" \"" + Path.Combine(appDir, "Google\\Chrome\\Application\\chrome.exe") + "\"").WaitForExit();
 
-            Run run = Launch(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), root);
+            Run run = Launch(dataHome: root);
 
             AssertServed(run);
         }
