@@ -192,7 +192,7 @@ namespace DrCoder.Desktop
             if (splash != null) splash.UpdateStatus("Verifying service readiness & ADB bridge...");
 
             // 4. Wait for backend server to start up (up to 10 seconds)
-            bool started = WaitForPort(port, 10000);
+            WaitForPort(port, 10000);
             
             if (splash != null) splash.UpdateStatus("Launching DrCoder Studio...");
 
