@@ -216,10 +216,10 @@ namespace DrCoder.Desktop
             }
 
             // Same loopback address that FindFreePort probed.
-            string myUrl = "http://127.0.0.1:" + port;
+            string url = "http://127.0.0.1:" + port;
 
             // 5. Launch the desktop standalone window (Edge or Chrome app mode, or default fallback)
-            LaunchDesktopWindow(myUrl);
+            LaunchDesktopWindow(url);
         }
 
         /// <summary>
